@@ -249,9 +249,10 @@ namespace QuameTro {
                 lock (_stateLock) {
                     if (_worker != null && _worker.IsAlive)
                         throw new ReaderException("Stop scanning and wait for " + _settings.Port + " to close before adjusting power");
-                    _state = "SETTING_POWER"; _error = null;
                 }
+                // SETTING_POWER is set only after Resolve, which refuses while a power change is under way.
                 try { Resolve(true, false); } catch (ReaderException ex) { lock (_stateLock) { _error = ex.Message; _state = "ERROR"; } throw; }
+                lock (_stateLock) { _state = "SETTING_POWER"; _error = null; }
                 string port = Port;
                 ZkReaderSession s = null;
                 try {
