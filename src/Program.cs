@@ -100,7 +100,8 @@ namespace QuameTro
         {
             var query = context.Request.QueryString;
             int status = 200;
-            Dictionary<string, object> body;
+            Dictionary<string, object> body = null;
+            string error = null;
             try
             {
                 switch (context.Request.HttpMethod + " " + context.Request.Url.AbsolutePath)
@@ -116,11 +117,12 @@ namespace QuameTro
                         int.TryParse(query["dbm"], NumberStyles.Integer, CultureInfo.InvariantCulture, out dbm);
                         body = reader.SetPower(dbm);
                         break;
-                    default: status = 404; body = new Dictionary<string, object> { { "error", "Not found" } }; break;
+                    default: status = 404; error = "Not found"; break;
                 }
             }
-            catch (ReaderException ex) { status = 400; body = new Dictionary<string, object> { { "error", ex.Message } }; }
-            catch (Exception ex) { status = 500; body = new Dictionary<string, object> { { "error", ex.Message } }; }
+            catch (ReaderException ex) { status = 400; error = ex.Message; }
+            catch (Exception ex) { status = 500; error = ex.Message; }
+            if (error != null) body = new Dictionary<string, object> { { "error", error } };
             try
             {
                 var bytes = Encoding.UTF8.GetBytes(new JavaScriptSerializer().Serialize(body));

@@ -79,11 +79,12 @@ int Inventory_G2(unsigned char *adr, unsigned char adr_tid, unsigned char len_ti
                  unsigned char *out, int *total_len, int *card_num, int handle)
 {
     const char *name = getenv("ZK_STUB_TAGS");
-    FILE *f = name ? fopen(name, "r") : NULL;
+    FILE *f;
     char line[600];
     unsigned int byte;
     (void)adr; (void)adr_tid; (void)len_tid; (void)tid_flag;
-    if (!is_open(handle)) { if (f) fclose(f); return NOT_OPEN; }
+    if (!is_open(handle)) return NOT_OPEN;
+    f = name ? fopen(name, "r") : NULL;
     *total_len = 0;
     *card_num = 0;
     while (f && *card_num < 255 && fgets(line, sizeof line, f)) {
