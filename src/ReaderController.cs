@@ -64,14 +64,14 @@ namespace QuameTro {
             var found = new List<string>();
             var gated = PortUtil.GateReservedPorts();
             var ports = PortUtil.ListPorts(true);
-            Exception iface = null;
+            Exception savedPortFailure = null;
             bool savedIsUsb = ports.Contains(saved, StringComparer.OrdinalIgnoreCase);
             // The saved port is tried first unless detection is forced. It must have been saved
-            // explicitly or appear in the USB listing, and reserved ports are never probed. iface
-            // keeps only this probe's failure.
+            // explicitly or appear in the USB listing, and reserved ports are never probed.
+            // savedPortFailure keeps only this probe's failure.
             if (!forceDetect && (_settings.HasSavedPort || savedIsUsb) && !gated.Contains(saved)) {
                 tried.Add(saved);
-                if (ProbePort(saved, 1200, out iface)) found.Add(saved);
+                if (ProbePort(saved, 1200, out savedPortFailure)) found.Add(saved);
             }
             bool probedOthers = false;
             if (found.Count == 0 && autoDetect) {
@@ -99,15 +99,13 @@ namespace QuameTro {
                     { "port", p }, { "found", found }, { "tried", tried }, { "skipped", gated.ToList() },
                     { "auto_saved", saveIt }, { "message", msg }, { "probed_others", probedOthers }
                 };
-                bool shouldSave = false;
                 lock (_stateLock) {
                     _settings.Port = p;
                     _settings.HasSavedPort = true;
                     _info = new Dictionary<string, object>(_info);
                     _lastDetect = result;
-                    shouldSave = saveIt;
                 }
-                if (shouldSave && persist) _settings.Save();
+                if (saveIt && persist) _settings.Save();
                 return result;
             }
             // Two or more responders are ambiguous, so settings are left untouched.
@@ -118,7 +116,7 @@ namespace QuameTro {
                 throw new ReaderException(saved + " connection failed; no USB RFID reader was found on other USB COM ports. Close other reader programs and reconnect manually.");
             // A ReaderException from the saved port keeps its own message. Timeouts and other
             // failures get the generic one below.
-            if (iface is ReaderException) throw iface;
+            if (savedPortFailure is ReaderException) throw savedPortFailure;
             throw new ReaderException(saved + " connection failed; close other reader programs and reconnect manually.");
         }
 
